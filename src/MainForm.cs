@@ -335,6 +335,7 @@ namespace LanleTro
 
         private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
         {
+            USBWatcher.UnregisterUsbDeviceNotification();
             Application.Exit();
         }
 

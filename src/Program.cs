@@ -47,8 +47,10 @@ namespace LanleTro
         /// </summary>
         static private Boolean AlreadyRunning()
         {
-            Process[] processes = Process.GetProcesses();
             Process currentProcess = Process.GetCurrentProcess();
+            // Lists only the processes of this name: under Mono, reading the name of a process
+            // that exited after the listing throws.
+            Process[] processes = Process.GetProcessesByName(currentProcess.ProcessName);
 
             log.Debug("Current proccess: " + currentProcess.ProcessName);
             foreach (Process process in processes)
