@@ -1,6 +1,7 @@
 // Stand-in for Windows' WMI (System.Management), compiled into LanleTro.exe off Windows: only what
 // USBWatcher calls. The instances of a class are the lines of the file DEVICES_DIR/<class name>,
 // each line Property=Value pairs separated by tabs; no DEVICES_DIR or no file means no instances.
+// A query "Select * From C where P like 'pattern'" keeps those whose P matches (% for any run).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -106,7 +107,7 @@ namespace System.Management
 
     class ManagementObjectSearcher : IDisposable
     {
-        private static readonly Regex select = new Regex(@"^\s*select\s+\*\s+from\s+(\w+)(?:\s+where\s+(\w+)\s+like\s+'(.*)')?\s*$", RegexOptions.IgnoreCase);
+        private static readonly Regex select = new Regex(@"^\s*select\s+\*\s+from\s+(\w+)\s+where\s+(\w+)\s+like\s+'(.*)'\s*$", RegexOptions.IgnoreCase);
         private readonly string queryString;
 
         public ManagementObjectSearcher(string queryString)
@@ -120,10 +121,6 @@ namespace System.Management
             if (!query.Success)
             {
                 throw new ArgumentException("Unsupported query: " + queryString);
-            }
-            if (!query.Groups[2].Success)
-            {
-                return ManagementObjectCollection.Read(query.Groups[1].Value, instance => true);
             }
             string property = query.Groups[2].Value;
             Regex like = new Regex("^" + Regex.Escape(query.Groups[3].Value).Replace("%", ".*") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
