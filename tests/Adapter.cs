@@ -41,7 +41,7 @@ namespace LanleTro.Tests
         }
 
         /// <summary>Points DEVICES_DIR at a new, empty devices folder: nothing is plugged in.</summary>
-        public static string UseDevicesDir()
+        private static string UseDevicesDir()
         {
             string devicesDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(devicesDir);
