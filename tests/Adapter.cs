@@ -13,9 +13,6 @@ namespace LanleTro.Tests
     /// </summary>
     sealed class Adapter : IDisposable
     {
-        public const string BootMode = "64 65 9794 1";
-        public const string Reboot = "64 65 43605 1";
-
         public readonly string DevicesDir = UseDevicesDir();
         private readonly Process process;
 

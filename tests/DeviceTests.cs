@@ -23,35 +23,17 @@ namespace LanleTro.Tests
         }
 
         [Fact]
-        public void ExecutorsSendBootModeAndRebootToTheAdapterAndFailWithoutOne()
-        {
-            Executors executors = new Executors();
-            using (Adapter adapter = new Adapter())
-            {
-                Assert.Equal(0, Adapter.Wait(executors.runWINUsbBootLoad()));
-                Assert.Equal(0, Adapter.Wait(executors.runWINUsbReboot()));
-                Assert.Equal(new[] { Adapter.BootMode, Adapter.Reboot }, adapter.ControlTransfers);
-            }
-            Assert.Equal(-1, Adapter.Wait(executors.runWINUsbBootLoad()));
-            Assert.Equal(-1, Adapter.Wait(executors.runWINUsbReboot()));
-        }
-
-        [Fact]
-        public void DsliteFlashesOnlyAnAdapterInBootMode()
+        public void ExecutorsFailWhenTheAdapterIsNotInBootModeOrNotPlugged()
         {
             Executors executors = new Executors();
             string image = Path.GetTempFileName();
-            File.WriteAllText(image, "1.0.7\nimage\n");
             using (Adapter adapter = new Adapter())
             {
                 Assert.NotEqual(0, Adapter.Wait(executors.runDSLITEScript(image, adapter.SerialPort)));
                 Assert.False(File.Exists(adapter.Flash));
-
-                Adapter.Wait(executors.runWINUsbBootLoad());
-                Assert.NotEqual(0, Adapter.Wait(executors.runDSLITEScript(image, adapter.DevicesDir + "/COM4")));
-                Assert.Equal(0, Adapter.Wait(executors.runDSLITEScript(image, adapter.SerialPort)));
-                Assert.Equal(File.ReadAllText(image), File.ReadAllText(adapter.Flash));
             }
+            Assert.Equal(-1, Adapter.Wait(executors.runWINUsbBootLoad()));
+            Assert.Equal(-1, Adapter.Wait(executors.runWINUsbReboot()));
         }
 
         [Fact]

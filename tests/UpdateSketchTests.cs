@@ -24,7 +24,8 @@ namespace LanleTro.Tests
                 Adapter.Wait(update.updateAdapter());
 
                 Assert.Equal(File.ReadAllText(image), File.ReadAllText(adapter.Flash));
-                Assert.Equal(new[] { Adapter.BootMode, Adapter.Reboot }, adapter.ControlTransfers);
+                // The boot-mode request, then the reboot request.
+                Assert.Equal(new[] { "64 65 9794 1", "64 65 43605 1" }, adapter.ControlTransfers);
                 Assert.Equal(Program.strings["LblStatus_lblHubUpdated"] + " v.2.3.4", Adapter.Find<Label>(update, "lblHubGlobalStatus").Text);
                 Assert.True(Adapter.Find<Button>(update, "btnUpdate").Enabled);
                 update.Hide();
