@@ -66,8 +66,11 @@ namespace LanleTro
                     case DBT_DEVICEARRIVAL:
                         Thread thd = new Thread(() =>
                         {
-                            deviceConnected = LanleTro.Program.usbWatcher.isDeviceConnected();
-                            USBDeviceWatcher();
+                            lock (LanleTro.Program.usbWatcher)
+                            {
+                                deviceConnected = LanleTro.Program.usbWatcher.isDeviceConnected();
+                                USBDeviceWatcher();
+                            }
                         });
                         thd.Start();
                         break;
@@ -75,8 +78,11 @@ namespace LanleTro
                     case DBT_DEVICEREMOVECOMPLETE:
                         Thread thdrc = new Thread(() =>
                         {
-                            deviceConnected = LanleTro.Program.usbWatcher.isDeviceConnected();
-                            USBDeviceWatcher();
+                            lock (LanleTro.Program.usbWatcher)
+                            {
+                                deviceConnected = LanleTro.Program.usbWatcher.isDeviceConnected();
+                                USBDeviceWatcher();
+                            }
                         });
                         thdrc.Start();
                         break;
@@ -297,6 +303,7 @@ namespace LanleTro
                 log.Debug("About dialog called.");
                 About dialogAbout = new About();
                 dialogAbout.ShowDialog(this);
+                dialogAbout.Dispose();
             }
             catch (Exception)
             {

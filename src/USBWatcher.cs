@@ -98,6 +98,7 @@ namespace LanleTro
             // which device it is. A zero return means failure, and the code is readable through
             // Marshal.GetLastWin32Error.
             notificationHandle = RegisterDeviceNotification(windowHandle, devBroadcastDeviceInterfaceBuffer, 0);
+            Marshal.FreeHGlobal(devBroadcastDeviceInterfaceBuffer);
         }
 
         public static void UnregisterUsbDeviceNotification()
@@ -140,14 +141,14 @@ namespace LanleTro
                             // Substring throws. The catch below then ends the scan and returns
                             // only the devices already added.
                             string SubTString = ((string)(device.GetPropertyValue("DeviceID") != null ? device.GetPropertyValue("DeviceID") : "")).Substring(4, ((string)(device.GetPropertyValue("DeviceID") != null ? device.GetPropertyValue("DeviceID") : "")).IndexOf("&MI") - 4);
+                            COMPort = "";
                             ManagementClass ms = new ManagementClass("Win32_SerialPort");
                             ManagementObjectCollection moc = ms.GetInstances();
                             foreach (ManagementObject mo in moc)
                             {
                                 // Any serial port whose PNPDeviceID contains that fragment
-                                // matches, and if several do, the last one wins. A port with no
-                                // PNPDeviceID throws here.
-                                if (((string)mo["PNPDeviceID"]).Contains(SubTString))
+                                // matches, and if several do, the last one wins.
+                                if (((string)mo["PNPDeviceID"] ?? "").Contains(SubTString))
                                 {
                                     COMPort = (string)mo["Name"];
                                     // Takes what follows the first "(" and then drops the last
@@ -157,6 +158,8 @@ namespace LanleTro
                                     COMPort = COMPort.Substring(0, COMPort.Length-1);
                                 }
                             }
+                            moc.Dispose();
+                            ms.Dispose();
 
                             devices.Add(new USBDeviceInfo(
                                 (string)(device.GetPropertyValue("DeviceID") != null ? device.GetPropertyValue("DeviceID") : ""),
@@ -173,8 +176,10 @@ namespace LanleTro
             catch (Exception e)
             {
                 log.Error("Unexpected error:", e);
+                collection.Dispose();
             }
 
+            deviceConnected = devices.Count > 0;
             return devices;
         }
 

@@ -90,7 +90,7 @@ namespace System.Management
         }
     }
 
-    class ManagementClass
+    class ManagementClass : IDisposable
     {
         private readonly string className;
 
@@ -102,6 +102,10 @@ namespace System.Management
         public ManagementObjectCollection GetInstances()
         {
             return ManagementObjectCollection.Read(className, instance => true);
+        }
+
+        public void Dispose()
+        {
         }
     }
 

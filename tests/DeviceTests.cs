@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using LanleTro.Utilities;
 using Xunit;
@@ -17,9 +19,11 @@ namespace LanleTro.Tests
                 Assert.Equal(adapter.SerialPort, device.COMport);
                 Assert.Contains("EVTARIX Bluetooth® Adapter", device.Description);
                 Assert.True(watcher.isDeviceConnected());
+                Assert.True(watcher.isMyDeviceConnected());
             }
             Assert.Null(watcher.getDeviceInfo());
             Assert.False(watcher.isDeviceConnected());
+            Assert.False(watcher.isMyDeviceConnected());
         }
 
         [Fact]
@@ -34,6 +38,25 @@ namespace LanleTro.Tests
             }
             Assert.Equal(-1, Adapter.Wait(executors.runWINUsbBootLoad()));
             Assert.Equal(-1, Adapter.Wait(executors.runWINUsbReboot()));
+        }
+
+        [Fact]
+        public void ExecutorsReadAllOfWhatDSLiteWritesToItsErrorStream()
+        {
+            string dslite = Path.Combine(Application.StartupPath, "uniflash/ccs_base/DebugServer/bin/DSLite.exe");
+            string standIn = File.ReadAllText(dslite);
+            // More than a pipe holds, then a failure.
+            File.WriteAllText(dslite, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' E >&2\nexit 3\n");
+            try
+            {
+                Task<int> flash = new Executors().runDSLITEScript(Path.GetTempFileName(), "COM3");
+                Assert.True(flash.Wait(TimeSpan.FromSeconds(20)));
+                Assert.Equal(3, flash.Result);
+            }
+            finally
+            {
+                File.WriteAllText(dslite, standIn);
+            }
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace LanleTro.Utilities
                             9794,
                             1
                             );
-                        Task.Delay(10);
+                        Task.Delay(10).Wait();
                         utilty.Dispose();
                         return 0;
                     }
@@ -87,12 +87,14 @@ namespace LanleTro.Utilities
                 try
                 {
                     await Task.Delay(1000).ContinueWith((t) => process.Start());
+                    Task<string> errorRead = process.StandardError.ReadToEndAsync();
                     string output = process.StandardOutput.ReadToEnd();
                     log.Debug(output);
-                    string err = process.StandardError.ReadToEnd();
+                    string err = await errorRead;
                     log.Error(err);
                     process.WaitForExit();
                     result = process.ExitCode;
+                    process.Dispose();
                     log.Debug("Result from script:" + result);
 
                     deleteFile(SKT_TMP_FILE);
@@ -161,7 +163,7 @@ namespace LanleTro.Utilities
                             43605,
                             1
                             );
-                        Task.Delay(10);
+                        Task.Delay(10).Wait();
                         utilty.Dispose();
                         return 0;
                     }

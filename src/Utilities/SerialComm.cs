@@ -93,6 +93,8 @@ namespace LanleTro.Utilities
                 catch (Exception e)
                 {
                     log.Error("Critical error while reading version at: " + e.Message);
+                    _continue = false;
+                    _serialPort.Close();
                     return null;
                 }
             });
