@@ -33,17 +33,17 @@ namespace LanleTro.Utilities
                 log.Debug("Calling WINUSB Control Command - BOOTMODE");
                 try
                 {
-                    USBDevice utilty = USBDevice.GetSingleDevice(new Guid(ADAPTER_GUID));
-                    if (utilty != null)
+                    USBDevice usbDevice = USBDevice.GetSingleDevice(new Guid(ADAPTER_GUID));
+                    if (usbDevice != null)
                     {
-                        utilty.ControlOut(
+                        usbDevice.ControlOut(
                             64,
                             65,
                             9794,
                             1
                             );
                         Task.Delay(10).Wait();
-                        utilty.Dispose();
+                        usbDevice.Dispose();
                         return 0;
                     }
                 }
@@ -154,17 +154,17 @@ namespace LanleTro.Utilities
                 log.Debug("Calling WINUSB Control Command - REBOOT");
                 try
                 {
-                    USBDevice utilty = USBDevice.GetSingleDevice(new Guid(ADAPTER_GUID));
-                    if (utilty != null)
+                    USBDevice usbDevice = USBDevice.GetSingleDevice(new Guid(ADAPTER_GUID));
+                    if (usbDevice != null)
                     {
-                        utilty.ControlOut(
+                        usbDevice.ControlOut(
                             64,
                             65,
                             43605,
                             1
                             );
                         Task.Delay(10).Wait();
-                        utilty.Dispose();
+                        usbDevice.Dispose();
                         return 0;
                     }
                 }
