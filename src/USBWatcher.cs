@@ -125,7 +125,7 @@ namespace LanleTro
             {
                 foreach (var device in collection)
                 {
-                    log.Debug((string)device.GetPropertyValue("Name"));
+                    log.Debug(device.GetPropertyValue("Name"));
                     string name = (string)device.GetPropertyValue("Name");
                     if (name != null)
                     {
@@ -140,7 +140,7 @@ namespace LanleTro
                             // "VID_1234&PID_5678". With no "&MI", or a null DeviceID read as "",
                             // Substring throws. The catch below then ends the scan and returns
                             // only the devices already added.
-                            string SubTString = ((string)(device.GetPropertyValue("DeviceID") != null ? device.GetPropertyValue("DeviceID") : "")).Substring(4, ((string)(device.GetPropertyValue("DeviceID") != null ? device.GetPropertyValue("DeviceID") : "")).IndexOf("&MI") - 4);
+                            string vidPid = ((string)(device.GetPropertyValue("DeviceID") != null ? device.GetPropertyValue("DeviceID") : "")).Substring(4, ((string)(device.GetPropertyValue("DeviceID") != null ? device.GetPropertyValue("DeviceID") : "")).IndexOf("&MI") - 4);
                             COMPort = "";
                             ManagementClass ms = new ManagementClass("Win32_SerialPort");
                             ManagementObjectCollection moc = ms.GetInstances();
@@ -148,7 +148,7 @@ namespace LanleTro
                             {
                                 // Any serial port whose PNPDeviceID contains that fragment
                                 // matches, and if several do, the last one wins.
-                                if (((string)mo["PNPDeviceID"] ?? "").Contains(SubTString))
+                                if (((string)mo["PNPDeviceID"] ?? "").Contains(vidPid))
                                 {
                                     COMPort = (string)mo["Name"];
                                     // Takes what follows the first "(" and then drops the last
