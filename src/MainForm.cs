@@ -308,8 +308,8 @@ namespace LanleTro
             catch (Exception)
             {
                 log.Error("Error loading About dialog.");
-                ModalErrorDialog gral = new ModalErrorDialog();
-                gral.ShowDialog(this);
+                ModalErrorDialog errorModal = new ModalErrorDialog();
+                errorModal.ShowDialog(this);
             }
         }
 
@@ -330,8 +330,8 @@ namespace LanleTro
             catch (Exception)
             {
                 log.Error("Error opening link.");
-                ModalErrorDialog gral = new ModalErrorDialog();
-                gral.ShowDialog(this);
+                ModalErrorDialog errorModal = new ModalErrorDialog();
+                errorModal.ShowDialog(this);
             }
         }
 
