@@ -109,7 +109,7 @@ namespace LanleTro
         /// </summary>
         public static int makeLangId(Int32 lcid)
         {
-            return ((((int)((ushort)lcid)) >> 10) << 10) | (((ushort)lcid) & 0x3ff);
+            return ((((ushort)lcid) >> 10) << 10) | (((ushort)lcid) & 0x3ff);
 
         }
 
